@@ -742,6 +742,7 @@ namespace HeatExchanger
             // Set the variable information which has no unit
             IHNode dataNode = null;
             int i1 = this.variableList.Count;
+            int heaterStart = i1 - heaterVarNames.Count();
             for (int i = 0; i < i1; i++)
             {
                 ConvertData convertData = this.variableList[i] as ConvertData;
@@ -754,9 +755,10 @@ namespace HeatExchanger
                     {
                         dataNode.Value = convertData.Value;
                     }
-                    else if (dataNode != null && convertData.Value == null && i > 4 && i < 11)
+                    else if (dataNode != null && convertData.Value == null && i - heaterStart > 4 && i - heaterStart < 11)
                     {
-                        // some values have to be cleared explicitly on the new block
+                        // some values have to be cleared explicitly on the new block: heaterVarNames 5
+                        // to 10, OPSETNAME to TRUE_COMPS
                         dataNode.Value = convertData.Value;
                     }
                 }
