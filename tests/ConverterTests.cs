@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using AspenTech.AspenPlus.APConvert;
 using AspenTech.AspenPlus.Happ;
 using AspenTech.AspenPlus.Localization;
-using HeatExchanger;
 using Xunit;
 
 namespace HeatExchanger.Tests
@@ -36,7 +36,7 @@ namespace HeatExchanger.Tests
             return shown;
         }
 
-        private static HNode sample = HNode.Load("sample.xml");
+        private static readonly HNode sample = HNode.Load("sample.xml");
 
         private static HNode Node(HNode root, string path)
         {
@@ -257,40 +257,23 @@ namespace HeatExchanger.Tests
             Assert.Equal("HEATER", heater.Value);
         }
 
-        [Fact]
-        public void MixerClearsOnlyOpsetThroughTrueCompsWhenTheyAreMissing()
+        [Theory]
+        [InlineData("B1", "HEATER", "OPSETNAME TRUE_COMPS", "TOL ENERGY_BAL")]
+        [InlineData("B2", "HEATX", "HOPSET HTRUE_COMPS", "1FTOL COLD_UTIL PROP_LEVEL")]
+        public void ConverterClearsOnlyOpsetThroughTrueCompsWhenTheyAreMissing(string block, string destination, string cleared, string kept)
         {
-            HNode mixer = Node(sample.Copy(sample.Name), "Data/Blocks/B1");
-            Remove(mixer, "Input/OPSETNAME");
-            var converter = new MixerConverter("Mixer");
-            Assert.Equal(0, converter.PreConvert2(mixer));
-            HNode heater = HNode.Load("library.xml").Child("HEATER");
-            foreach (string name in new[] { "TOL", "OPSETNAME", "TRUE_COMPS", "ENERGY_BAL" })
-                Node(heater, "Input/" + name).Value = "default";
-            converter.PostConvert(heater);
-            Assert.Equal("default", Input(heater, "TOL"));
-            Assert.Null(Input(heater, "OPSETNAME"));
-            Assert.Null(Input(heater, "TRUE_COMPS"));
-            Assert.Equal("default", Input(heater, "ENERGY_BAL"));
-        }
-
-        [Fact]
-        public void HeaterClearsOnlyOpsetThroughTrueCompsWhenTheyAreMissing()
-        {
-            HNode cooler = Node(sample.Copy(sample.Name), "Data/Blocks/B2");
-            Remove(cooler, "Input/OPSETNAME");
-            Remove(cooler, "Input/UTILITY_ID");
-            var converter = new HeaterConverter("Heater");
-            Assert.Equal(0, converter.PreConvert2(cooler));
-            HNode heatx = HNode.Load("library.xml").Child("HEATX");
-            foreach (string name in new[] { "1FTOL", "HOPSET", "HTRUE_COMPS", "COLD_UTIL", "PROP_LEVEL" })
-                Node(heatx, "Input/" + name).Value = "default";
-            converter.PostConvert(heatx);
-            Assert.Equal("default", Input(heatx, "1FTOL"));
-            Assert.Equal("default", Input(heatx, "COLD_UTIL"));
-            Assert.Null(Input(heatx, "HOPSET"));
-            Assert.Null(Input(heatx, "HTRUE_COMPS"));
-            Assert.Equal("default", Input(heatx, "PROP_LEVEL"));
+            HNode source = Node(sample.Copy(sample.Name), "Data/Blocks/" + block);
+            foreach (string name in new[] { "OPSETNAME", "UTILITY_ID" })
+                if (source.FindNode("Input/" + name) != null)
+                    Node(source, "Input/" + name).Value = null;
+            var converter = (IAPBlockConverter2)new ConverterCollection((string)source.Value)[1];
+            Assert.Equal(0, converter.PreConvert2(source));
+            HNode target = HNode.Load("library.xml").Child(destination);
+            string[] names = (cleared + " " + kept).Split(' ');
+            foreach (string name in names)
+                Node(target, "Input/" + name).Value = "default";
+            converter.PostConvert(target);
+            Assert.Equal(names.Select(n => cleared.Split(' ').Contains(n) ? null : "default"), names.Select(n => Input(target, n)));
         }
 
         [Fact]
