@@ -117,7 +117,7 @@ namespace HeatExchanger
 			gHourglassCursor = LoadCursor(new IntPtr(0), CursorName.IDC_WAIT);
 			gPrevCursor = SetCursor(gHourglassCursor);
 
-			// Returning here leaves the wait cursor set, and PostConvert later finds empty lists,
+			// Returning here leaves the wait cursor set until PostConvert, which finds empty lists,
 			// so no streams or inputs are restored.
 			if (pNode == null)
 			{
@@ -206,6 +206,7 @@ namespace HeatExchanger
 			catch (Exception e)
 			{
 				MessageBox.Show("Cannot convert to Heatx");
+				SetCursor(gPrevCursor);
 				// Rethrowing stops the conversion, but only the message survives; the original
 				// exception type and stack are dropped.
 				throw new Exception(e.Message.ToString());
@@ -243,7 +244,7 @@ namespace HeatExchanger
 
 
 			IHNode varNode = null;
-			int numberOfVariables = varNames.GetLength(0);
+			int numberOfVariables = variableList.Count;
 			// Variables missing on the new block are skipped, so their captured values are dropped
 			// without notice.
 			for (int i = 0; i < numberOfVariables; i++)
@@ -258,7 +259,7 @@ namespace HeatExchanger
 					varNode.set_Value(cData.force, cData.Value);
 				}
 			}
-			numberOfVariables = varWithUnit.GetLength(0);
+			numberOfVariables = varWithUnitList.Count;
 			for (int i = 0; i < numberOfVariables; i++)
 			{
 				varNode = pNode.FindNode("Input/" + varWithUnit[i]);

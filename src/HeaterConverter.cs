@@ -312,14 +312,15 @@ namespace HeatExchanger
         /// </returns>
         public int PreConvert2(IHNode pNode)
         {
-            // The hourglass stays on through PreConvert2 and is only restored at the end of
-            // PostConvert. Each early return leaves it showing.
+            // The hourglass stays on through PreConvert2 and is restored at the end of
+            // PostConvert, or by each early return.
             this.gHourglassCursor = LoadCursor(IntPtr.Zero, CursorName.IDC_WAIT);
             this.gPrevCursor = SetCursor(this.gHourglassCursor);
             // Change cursor to hour glass for the duration of this scope.
             if (pNode == null)
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Node, title);
+                SetCursor(this.gPrevCursor);
                 return 1;
             }
 
@@ -342,6 +343,7 @@ namespace HeatExchanger
             else
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Heat_Duty, this.title);
+                SetCursor(this.gPrevCursor);
                 return 1;
             }
 
@@ -367,6 +369,7 @@ namespace HeatExchanger
                     if (Convert.ToString(flashNode.Value) != "FLASH")
                     {
                         MessageBox.Show(WpfMMDialogResources.ConvertTo_wrongUtility, this.title, MessageBoxButtons.OK);
+                        SetCursor(this.gPrevCursor);
                         return 1;
                     }
                 }
@@ -381,12 +384,14 @@ namespace HeatExchanger
                     if (this.side == "HOT" && heatValue > 0)
                     {
                         MessageBox.Show(WpfMMDialogResources.ConvertTo_bothHot, this.title, MessageBoxButtons.OK);
+                        SetCursor(this.gPrevCursor);
                         return 1;
                     }
 
                     if (this.side == "COLD" && heatValue < 0)
                     {
                         MessageBox.Show(WpfMMDialogResources.ConvertTo_bothCold, this.title, MessageBoxButtons.OK);
+                        SetCursor(this.gPrevCursor);
                         return 1;
                     }
                 }
@@ -398,6 +403,7 @@ namespace HeatExchanger
             if (Ports != null && Ports.Elements.Count > 1)
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Multip_Feeds, this.title);
+                SetCursor(this.gPrevCursor);
                 return 1;
             }
 
@@ -409,6 +415,7 @@ namespace HeatExchanger
             {
                 if (MessageBox.Show(WpfMMDialogResources.ConvertTo_Heat_Stream, this.title, MessageBoxButtons.YesNo) == DialogResult.No)
                 {
+                    SetCursor(this.gPrevCursor);
                     return 1;
                 }
             }
@@ -680,8 +687,9 @@ namespace HeatExchanger
             {
                 // Failed to get the data from base block
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_CannotBeConverted, this.title);
+                SetCursor(this.gPrevCursor);
                 // Rethrows with only the message, so the original exception type and stack trace
-                // are not kept. The hourglass cursor set above is not restored on this path.
+                // are not kept.
                 throw new Exception(e.Message.ToString());
             }
 

@@ -192,12 +192,13 @@ namespace HeatExchanger
             // Load hour class cursor
             gHourglassCursor = LoadCursor(IntPtr.Zero, CursorName.IDC_WAIT);
             // The previous cursor is kept so PostConvert can restore it. The early returns below
-            // leave the wait cursor showing.
+            // restore it themselves.
             gPrevCursor = SetCursor(gHourglassCursor); // Display hour class cursor 
 
             if (pNode == null)
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Node,title);
+                SetCursor(gPrevCursor);
                 // A nonzero return cancels the conversion. Zero lets the host swap the block and
                 // then call PostConvert.
                 return 1;
@@ -214,6 +215,7 @@ namespace HeatExchanger
             if ((aNodeIn != null && aNodeIn.Elements.Count > 0) || (aNodeOut != null && aNodeOut.Elements.Count > 0) || (wsNodeIn != null && wsNodeIn.Elements.Count > 0) || (wsNodeOut != null && wsNodeOut.Elements.Count > 0))
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Mixer_Stream, this.title, MessageBoxButtons.OK);
+                SetCursor(gPrevCursor);
                 return 1;
             }
 
@@ -225,6 +227,7 @@ namespace HeatExchanger
             if (nodeBKOP != null && !Convert.ToBoolean(nodeBKOP.get_Value()))
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Input_Incomplete, title);
+                SetCursor(gPrevCursor);
                 return 1;
             }
 
@@ -268,6 +271,7 @@ namespace HeatExchanger
                                 if (node.get_Value().ToString().Contains("WS"))
                                 {
                                     MessageBox.Show(WpfMMDialogResources.ConvertTo_WorkStream, title);
+                                    SetCursor(gPrevCursor);
                                     return 1;
                                 }
                             }
@@ -381,6 +385,7 @@ namespace HeatExchanger
             catch (Exception ex)
             {
                 MessageBox.Show("Cannot convert to Heater");
+                SetCursor(gPrevCursor);
                 // Rethrowing keeps only the message text. The original exception type and stack
                 // are lost.
                 throw new Exception(ex.Message.ToString());

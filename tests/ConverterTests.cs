@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using AspenTech.AspenPlus.APConvert;
 using AspenTech.AspenPlus.Happ;
@@ -36,6 +37,12 @@ namespace HeatExchanger.Tests
             return shown;
         }
 
+        [DllImport("user32")]
+        private static extern IntPtr SetCursor(IntPtr cursor);
+
+        /// <summary>The cursor that was current before a conversion, and must be current again after it.</summary>
+        private static readonly IntPtr userCursor = new IntPtr(1);
+
         private static readonly HNode sample = HNode.Load("sample.xml");
 
         private static HNode Node(HNode root, string path)
@@ -49,14 +56,25 @@ namespace HeatExchanger.Tests
             node.Parent.Children.Remove(node);
         }
 
-        /// <summary>Converts a block of a fresh copy of the sample, changed first by change, as the example does.</summary>
+        /// <summary>
+        /// Converts a block of a fresh copy of the sample, changed first by change, as the example does;
+        /// checks that the user's cursor is back however the conversion ends.
+        /// </summary>
         private static HNode Convert(string block, Action<HNode> change = null, DialogResult answer = DialogResult.OK, List<string> shown = null)
         {
             HNode flowsheet = sample.Copy(sample.Name);
             change?.Invoke(flowsheet);
             HNode converted = null;
-            List<string> texts = Answering(answer, () => converted = ConvertTo.Program.Convert(flowsheet, block));
-            shown?.AddRange(texts);
+            SetCursor(userCursor);
+            try
+            {
+                List<string> texts = Answering(answer, () => converted = ConvertTo.Program.Convert(flowsheet, block));
+                shown?.AddRange(texts);
+            }
+            finally
+            {
+                Assert.Equal(userCursor, SetCursor(userCursor));
+            }
             return converted;
         }
 
@@ -186,10 +204,29 @@ namespace HeatExchanger.Tests
         public void ConvertersRefuseAMissingNode()
         {
             int result = 0;
+            SetCursor(userCursor);
             Assert.Equal(new[] { WpfMMDialogResources.ConvertTo_Node }, Answering(DialogResult.OK, () => result = new HeaterConverter("Heater").PreConvert2(null)));
             Assert.Equal(1, result);
+            Assert.Equal(userCursor, SetCursor(userCursor));
             Assert.Equal(new[] { WpfMMDialogResources.ConvertTo_Node }, Answering(DialogResult.OK, () => result = new MixerConverter("Mixer").PreConvert2(null)));
             Assert.Equal(1, result);
+            Assert.Equal(userCursor, SetCursor(userCursor));
+            // PreConvert cannot refuse: the host goes on, and PostConvert restores nothing.
+            var converter = new HeatExchangeConverter("Hetran");
+            Assert.Equal(new[] { "pNode is not available." }, Answering(DialogResult.OK, () => converter.PreConvert(null)));
+            HNode heatx = HNode.Load("library.xml").Child("HEATX");
+            converter.PostConvert(heatx);
+            Assert.Null(Input(heatx, "MODE"));
+            Assert.Equal(userCursor, SetCursor(userCursor));
+        }
+
+        [Theory]
+        [InlineData("B1")]
+        [InlineData("B2")]
+        [InlineData("B3")]
+        public void ConversionFailsWhenTheBlockCannotBeRead(string block)
+        {
+            Assert.Throws<Exception>(() => Convert(block, f => Remove(f, "Data/Blocks/" + block + "/Connections")));
         }
 
         [Fact]
