@@ -68,9 +68,9 @@ namespace HeatExchanger
         /// <summary>
         /// Only one of these three fields is set, matching the type passed in.
         /// </summary>
-        private HeatExchangeConverter hConvert1;
-        private MixerConverter hConvert2;
-        private HeaterConverter hConvert3;
+        private HeatExchangeConverter heatExchangeConverter;
+        private MixerConverter mixerConverter;
+        private HeaterConverter heaterConverter;
 
         public string convertType;
 
@@ -86,18 +86,18 @@ namespace HeatExchanger
             // null type throws here.
             if (type.ToUpper() == "MIXER")
             {
-                this.hConvert2 = new MixerConverter(convertType);
-                convertCollection.Add(this.hConvert2);
+                this.mixerConverter = new MixerConverter(convertType);
+                convertCollection.Add(this.mixerConverter);
             }
             else if (type.ToUpper() == "HEATER")
             {
-                this.hConvert3 = new HeaterConverter(convertType);
-                convertCollection.Add(this.hConvert3);
+                this.heaterConverter = new HeaterConverter(convertType);
+                convertCollection.Add(this.heaterConverter);
             }
             else
             {
-                this.hConvert1 = new HeatExchangeConverter(convertType);
-                convertCollection.Add(this.hConvert1);
+                this.heatExchangeConverter = new HeatExchangeConverter(convertType);
+                convertCollection.Add(this.heatExchangeConverter);
             }
         }
 
