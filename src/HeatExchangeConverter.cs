@@ -114,7 +114,7 @@ namespace HeatExchanger
 
 		public void PreConvert(IHNode pNode)
 		{
-			gHourglassCursor = LoadCursor(new IntPtr(0), CursorName.IDC_WAIT);
+			gHourglassCursor = LoadCursor(IntPtr.Zero, CursorName.IDC_WAIT);
 			gPrevCursor = SetCursor(gHourglassCursor);
 
 			// Returning here leaves the wait cursor set until PostConvert, which finds empty lists,
@@ -209,7 +209,7 @@ namespace HeatExchanger
 				SetCursor(gPrevCursor);
 				// Rethrowing stops the conversion, but only the message survives; the original
 				// exception type and stack are dropped.
-				throw new Exception(e.Message.ToString());
+				throw new Exception(e.Message);
 			}
 		}
 

@@ -445,7 +445,7 @@ namespace HeatExchanger
                             convertData.streamName = streamName;
                             convertData.blockName = blockName;
                             // The port on the stream is kept but is not used in PostConvert.
-                            convertData.streamPort = streamConnection.Value.ToString(); ;
+                            convertData.streamPort = streamConnection.Value.ToString();
                             convertData.blockPort = streamNode.Value.ToString();
                             this.streamList.Add(convertData);
                         }
@@ -464,7 +464,7 @@ namespace HeatExchanger
                     convertData.varName = "SPEC";
                     // If SPEC_OPT has no value, this line throws and the conversion is reported as
                     // impossible.
-                    spec = specOptNode.Value.ToString().ToUpper().ToString();
+                    spec = specOptNode.Value.ToString().ToUpper();
                     // These specs all have pressure as one of the two specified values. In that
                     // case the heater's input pressure is copied, not its calculated pressure.
                     if (spec == "TP" || spec == "PDT" || spec == "PV" || spec == "PD" || spec == "PDEGSUP" || spec == "PDEGSUB" || spec == "PQ")
@@ -690,7 +690,7 @@ namespace HeatExchanger
                 SetCursor(this.gPrevCursor);
                 // Rethrows with only the message, so the original exception type and stack trace
                 // are not kept.
-                throw new Exception(e.Message.ToString());
+                throw new Exception(e.Message);
             }
 
             return 0;
@@ -711,7 +711,7 @@ namespace HeatExchanger
                 StreamConnection convertData = this.streamList[i] as StreamConnection;
                 // Only the heater feed F(IN) and product P(OUT) ports are mapped. Streams on any
                 // other port are not connected to the new block.
-                if (convertData.blockPort.ToString() == "F(IN)")
+                if (convertData.blockPort == "F(IN)")
                 {
                     if (this.side == "HOT")
                     {
@@ -722,7 +722,7 @@ namespace HeatExchanger
                         portName = "C(IN)";
                     }
                 }
-                else if (convertData.blockPort.ToString() == "P(OUT)")
+                else if (convertData.blockPort == "P(OUT)")
                 {
                     if (this.side == "HOT")
                     {

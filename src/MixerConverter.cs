@@ -334,7 +334,7 @@ namespace HeatExchanger
                             aVar.Value = node.get_Value();
                             // Column HAP_UNITCOL holds the unit code. It is saved beside the value
                             // so that PostConvert can write both together through SetValueAndUnit.
-                            aVar.Units = Convert.ToInt16(Convert.ToInt16(node.get_AttributeValue(HAP_UNITCOL)));
+                            aVar.Units = Convert.ToInt16(node.get_AttributeValue(HAP_UNITCOL));
                         }
                     }
                     varWithUnitList.Add(aVar);
@@ -388,7 +388,7 @@ namespace HeatExchanger
                 SetCursor(gPrevCursor);
                 // Rethrowing keeps only the message text. The original exception type and stack
                 // are lost.
-                throw new Exception(ex.Message.ToString());
+                throw new Exception(ex.Message);
             }
             return 0;
         }
@@ -529,7 +529,7 @@ namespace HeatExchanger
             catch (Exception ex)
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_CannotBeConverted, title);
-                throw new Exception(ex.Message.ToString());
+                throw new Exception(ex.Message);
             }
         }
         #endregion
