@@ -142,15 +142,15 @@ namespace HeatExchanger
 						string streamName = port.get_Label(0, i, force);
 						// A port entry counts only if the stream's own connection list names this
 						// block as well, and that side supplies the stream's port name.
-						IHNode newPorts = pNode.FindNode("../../Streams/" + streamName + "/Connections/" + blockName);
+						IHNode streamConnection = pNode.FindNode("../../Streams/" + streamName + "/Connections/" + blockName);
 						//If we found the stream connect to this block, get informations
-						if (newPorts != null)
+						if (streamConnection != null)
 						{
 							StreamConnection stream = new StreamConnection();
 							IHNode blockPortNode = connNode.FindNode(streamName);
 							stream.streamName = streamName;
 							stream.blockName = blockName;
-							stream.streamPort = (string)newPorts.get_Value(force);
+							stream.streamPort = (string)streamConnection.get_Value(force);
 							stream.blockPort = (string)blockPortNode.get_Value(force);
 							streamList.Add(stream);
 						}
@@ -230,10 +230,10 @@ namespace HeatExchanger
 						if (blockPort.CompareTo(stream.blockPort) == 0)
 						{
 							string portName = stream.streamName;
-							IHNodeCol blockPort1 = newPorts.FindNode(blockPort).Elements;
-							if (blockPort1 != null)
+							IHNodeCol portStreams = newPorts.FindNode(blockPort).Elements;
+							if (portStreams != null)
 							{
-								blockPort1.Add(portName, null, null, null, null);
+								portStreams.Add(portName, null, null, null, null);
 							}
 							// Each stream is attached to at most one port.
 							break;
