@@ -205,14 +205,14 @@ namespace HeatExchanger
             }
 
             // Not allow convert if streams of ports are not empty
-            IHNode aNodeIn = pNode.FindNode(@"Ports/HS(IN)");
-            IHNode aNodeOut = pNode.FindNode(@"Ports/HS(OUT)");
+            IHNode hsNodeIn = pNode.FindNode(@"Ports/HS(IN)");
+            IHNode hsNodeOut = pNode.FindNode(@"Ports/HS(OUT)");
             IHNode wsNodeIn = pNode.FindNode(@"Ports/WS(IN)");
             IHNode wsNodeOut = pNode.FindNode(@"Ports/WS(OUT)");
 
             // Conversion is refused when any HS or WS port still holds a stream. A port node that
             // is missing counts as empty.
-            if ((aNodeIn != null && aNodeIn.Elements.Count > 0) || (aNodeOut != null && aNodeOut.Elements.Count > 0) || (wsNodeIn != null && wsNodeIn.Elements.Count > 0) || (wsNodeOut != null && wsNodeOut.Elements.Count > 0))
+            if ((hsNodeIn != null && hsNodeIn.Elements.Count > 0) || (hsNodeOut != null && hsNodeOut.Elements.Count > 0) || (wsNodeIn != null && wsNodeIn.Elements.Count > 0) || (wsNodeOut != null && wsNodeOut.Elements.Count > 0))
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Mixer_Stream, this.title, MessageBoxButtons.OK);
                 SetCursor(gPrevCursor);
@@ -253,9 +253,9 @@ namespace HeatExchanger
                         // The stream is recorded only when it also lists this block under its own
                         // Connections. The relative path climbs two levels from the block node to
                         // reach the Streams folder.
-                        IHNode aNodes = pNode.FindNode(@"../../Streams/" + streamName + @"/Connections/" + blockName);
+                        IHNode streamConnection = pNode.FindNode(@"../../Streams/" + streamName + @"/Connections/" + blockName);
 
-                        if (aNodes != null)
+                        if (streamConnection != null)
                         {
                             StreamConnection aStrConnect = new StreamConnection();
                             IHNode node = connectNode.FindNode(streamName);
@@ -281,7 +281,7 @@ namespace HeatExchanger
 
                             aStrConnect.streamName = streamName;
                             aStrConnect.blockName = blockName;
-                            aStrConnect.streamPort = aNodes.get_Value().ToString();
+                            aStrConnect.streamPort = streamConnection.get_Value().ToString();
                             aStrConnect.blockPort = node.get_Value().ToString();
 
                             streamList.Add(aStrConnect);
@@ -361,18 +361,18 @@ namespace HeatExchanger
 
                 commentList.Clear();
                 // Comments format variables
-                IHNode node1 = pNode.FindNode(@"Comments");
-                IHNodeCol commentNode = node1.Elements;
+                IHNode commentsNode = pNode.FindNode(@"Comments");
+                IHNodeCol commentCol = commentsNode.Elements;
 
-                if ((commentNode != null) && (commentNode.Count > 0))
+                if ((commentCol != null) && (commentCol.Count > 0))
                 {
-                    for (int i = 0; i < commentNode.Count; i++)
+                    for (int i = 0; i < commentCol.Count; i++)
                     {
                         ConvertData aVar = new ConvertData();
                         // The name is the original row index. Rows with a null value are skipped,
                         // so saved entries can be fewer than the source rows.
                         aVar.varName = i.ToString();
-                        IHNode vNode = node1.Elements[i];
+                        IHNode vNode = commentsNode.Elements[i];
 
                         if ((vNode != null) && (vNode.get_Value() != null))
                         {
