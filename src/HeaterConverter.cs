@@ -353,16 +353,16 @@ namespace HeatExchanger
             if (uid != null && uid.Value != null)
             {
                 string utility = Convert.ToString(uid.Value);
-                IHNode utilitiesNode = pNode.FindNode("../..");
-                IHNode caloptNode = null;
+                IHNode parentNode = pNode.FindNode("../..");
+                IHNode utilitiesNode = null;
                 // Walks up the tree until a node with a Utilities child is found. If none is ever
                 // found, FindNode returns null and this loop throws.
-                while ((caloptNode = utilitiesNode.FindNode("Utilities")) == null)
+                while ((utilitiesNode = parentNode.FindNode("Utilities")) == null)
                 {
-                    utilitiesNode = utilitiesNode.FindNode("../../..");
+                    parentNode = parentNode.FindNode("../../..");
                 }
 
-                IHNode flashNode = caloptNode.FindNode(utility + "/Input/CALOPT");
+                IHNode flashNode = utilitiesNode.FindNode(utility + "/Input/CALOPT");
                 if (flashNode != null && flashNode.Value != null)
                 {
                     // Only flash-based utilities can stand in for the other side of the exchanger.
@@ -374,7 +374,7 @@ namespace HeatExchanger
                     }
                 }
 
-                IHNode heatNode = caloptNode.FindNode(utility + "/Output/HCOOL_VALUE");
+                IHNode heatNode = utilitiesNode.FindNode(utility + "/Output/HCOOL_VALUE");
                 if (heatNode != null && heatNode.Value != null)
                 {
                     double heatValue = Convert.ToDouble(heatNode.Value);
@@ -397,21 +397,21 @@ namespace HeatExchanger
                 }
             }
 
-            IHNode Ports = pNode.FindNode("Ports/F(IN)");
+            IHNode feedPort = pNode.FindNode("Ports/F(IN)");
             // The exchanger side has only one inlet stream per side, so more than one feed cannot
             // be mapped.
-            if (Ports != null && Ports.Elements.Count > 1)
+            if (feedPort != null && feedPort.Elements.Count > 1)
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Multip_Feeds, this.title);
                 SetCursor(this.gPrevCursor);
                 return 1;
             }
 
-            IHNode Hs1 = pNode.FindNode("Ports/HS(IN)");
-            IHNode Hs2 = pNode.FindNode("Ports/HS(OUT)");
+            IHNode hsNodeIn = pNode.FindNode("Ports/HS(IN)");
+            IHNode hsNodeOut = pNode.FindNode("Ports/HS(OUT)");
             // Heat streams have no matching port on the exchanger, so they are dropped if the user
             // agrees to continue.
-            if ((Hs1 != null && Hs1.Elements.Count > 0) || (Hs2 != null && Hs2.Elements.Count > 0))
+            if ((hsNodeIn != null && hsNodeIn.Elements.Count > 0) || (hsNodeOut != null && hsNodeOut.Elements.Count > 0))
             {
                 if (MessageBox.Show(WpfMMDialogResources.ConvertTo_Heat_Stream, this.title, MessageBoxButtons.YesNo) == DialogResult.No)
                 {
@@ -439,15 +439,15 @@ namespace HeatExchanger
                         IHNode streamConnection = pNode.FindNode("../../Streams/" + streamName + "/Connections/" + blockName);
                         if (streamConnection != null)
                         {
-                            StreamConnection convertData = new StreamConnection();
+                            StreamConnection stream = new StreamConnection();
                             IHNode streamNode = connection.FindNode(streamName);
 
-                            convertData.streamName = streamName;
-                            convertData.blockName = blockName;
+                            stream.streamName = streamName;
+                            stream.blockName = blockName;
                             // The port on the stream is kept but is not used in PostConvert.
-                            convertData.streamPort = streamConnection.Value.ToString();
-                            convertData.blockPort = streamNode.Value.ToString();
-                            this.streamList.Add(convertData);
+                            stream.streamPort = streamConnection.Value.ToString();
+                            stream.blockPort = streamNode.Value.ToString();
+                            this.streamList.Add(stream);
                         }
                     }
                 }
@@ -572,14 +572,14 @@ namespace HeatExchanger
                 }
                 // Now login to get the variable which has unit information
                 this.varWithUnitList.Clear();
-                ConvertData convertData1 = new ConvertData();
+                ConvertData unitData = new ConvertData();
                 if (this.side == "HOT")
                 {
-                    convertData1.varName = "PRES_HOT";
+                    unitData.varName = "PRES_HOT";
                 }
                 else
                 {
-                    convertData1.varName = "PRES_COLD";
+                    unitData.varName = "PRES_COLD";
                 }
 
                 string presPath = "Input/PRES";
@@ -593,30 +593,30 @@ namespace HeatExchanger
                 IHNode targetPres = pNode.FindNode(presPath);
                 if (targetPres != null)
                 {
-                    convertData1.Value = targetPres.Value;
-                    convertData1.Units = Convert.ToInt16(targetPres.get_AttributeValue(HAP_UNITCOL, Type.Missing));
+                    unitData.Value = targetPres.Value;
+                    unitData.Units = Convert.ToInt16(targetPres.get_AttributeValue(HAP_UNITCOL, Type.Missing));
                 }
 
-                this.varWithUnitList.Add(convertData1);
+                this.varWithUnitList.Add(unitData);
 
-                convertData1 = new ConvertData();
-                convertData1.varName = "VALUE";
+                unitData = new ConvertData();
+                unitData.varName = "VALUE";
                 // typeIndex selects the heater field holding the spec value: 0 TEMP, 1 DUTY, 2
                 // DELT, 3 DEGSUB, 4 DEGSUP, 5 VFRAC. If the spec matches no branch, it stays 0 and
                 // TEMP is read.
-                string targetPath1 = "Input/" + this.heaterVarWithUnit[typeIndex];
+                string valuePath = "Input/" + this.heaterVarWithUnit[typeIndex];
                 // For a PQ spec the duty comes from the calculated result (QCALC), not from an
                 // input field. This is the same value that chose the side in the first place.
                 if (spec == "PQ")
                 {
-                    targetPath1 = "Output/QCALC";
+                    valuePath = "Output/QCALC";
                 }
 
-                IHNode targetData1 = pNode.FindNode(targetPath1);
-                if (targetData1 != null)
+                IHNode valueNode = pNode.FindNode(valuePath);
+                if (valueNode != null)
                 {
                     //// we need to input the name of the last unit you entered.
-                    Object tempVal = targetData1.Value;
+                    Object tempVal = valueNode.Value;
                     // A value that is not a double, for example an unset one, becomes NaN instead
                     // of throwing, so the VALUE entry is still added.
                     double valueData = Convert.ToDouble(tempVal is double ? tempVal : double.NaN);
@@ -625,23 +625,23 @@ namespace HeatExchanger
                     // VFRAC (5) keep their value as is.
                     if (typeIndex > 0 && typeIndex < 5)
                     {
-                        int inputUnit = Convert.ToInt32(targetData1.get_AttributeValue(HAP_UNITROW, Type.Missing));
-                        int displayUnit = Convert.ToInt32(targetData1.get_AttributeValue(HAP_UNITCOL, Type.Missing));
+                        int inputUnit = Convert.ToInt32(valueNode.get_AttributeValue(HAP_UNITROW, Type.Missing));
+                        int displayUnit = Convert.ToInt32(valueNode.get_AttributeValue(HAP_UNITCOL, Type.Missing));
                         // Keeps the magnitude as entered and only takes its sign from the value
                         // converted to unit set 1, so a negative duty or temperature change is
                         // stored as positive. For example, an entered -500 whose converted value
                         // is below zero becomes 500 on the new block.
-                        convertData1.Value = HelperFuncs.ConvertValue(inputUnit, valueData, displayUnit, 1) < 0 ? -valueData : valueData;
-                        convertData1.Units = Convert.ToInt16(displayUnit);
+                        unitData.Value = HelperFuncs.ConvertValue(inputUnit, valueData, displayUnit, 1) < 0 ? -valueData : valueData;
+                        unitData.Units = Convert.ToInt16(displayUnit);
                     }
                     else
                     {
-                        convertData1.Value = valueData;
-                        convertData1.Units = Convert.ToInt16(targetData1.get_AttributeValue(HAP_UNITCOL, Type.Missing));
+                        unitData.Value = valueData;
+                        unitData.Units = Convert.ToInt16(valueNode.get_AttributeValue(HAP_UNITCOL, Type.Missing));
                     }
                 }
 
-                this.varWithUnitList.Add(convertData1);
+                this.varWithUnitList.Add(unitData);
 
                 // Login to get the ordinary variable information
                 this.commonVarList1.Clear();
@@ -703,15 +703,15 @@ namespace HeatExchanger
         public void PostConvert(IHNode pNode)
         {
             // Set stream information
-            IHNode Ports = pNode.FindNode("Ports");
+            IHNode portNode = pNode.FindNode("Ports");
             string portName = "";
             for (int i = 0; i < this.streamList.Count; i++)
             {
                 portName = "";
-                StreamConnection convertData = this.streamList[i] as StreamConnection;
+                StreamConnection stream = this.streamList[i] as StreamConnection;
                 // Only the heater feed F(IN) and product P(OUT) ports are mapped. Streams on any
                 // other port are not connected to the new block.
-                if (convertData.blockPort == "F(IN)")
+                if (stream.blockPort == "F(IN)")
                 {
                     if (this.side == "HOT")
                     {
@@ -722,7 +722,7 @@ namespace HeatExchanger
                         portName = "C(IN)";
                     }
                 }
-                else if (convertData.blockPort == "P(OUT)")
+                else if (stream.blockPort == "P(OUT)")
                 {
                     if (this.side == "HOT")
                     {
@@ -736,10 +736,10 @@ namespace HeatExchanger
 
                 if (!string.IsNullOrEmpty(portName))
                 {
-                    string streamName = convertData.streamName;
+                    string streamName = stream.streamName;
                     // Throws if the exchanger has no port of this name. There is no try block here
                     // to catch that.
-                    IHNodeCol col = Ports.FindNode(portName).Elements;
+                    IHNodeCol col = portNode.FindNode(portName).Elements;
                     if (col != null)
                     {
                         col.Add(streamName, null, null, null, null);
@@ -749,9 +749,9 @@ namespace HeatExchanger
 
             // Set the variable information which has no unit
             IHNode dataNode = null;
-            int i1 = this.variableList.Count;
-            int heaterStart = i1 - heaterVarNames.Count();
-            for (int i = 0; i < i1; i++)
+            int count = this.variableList.Count;
+            int heaterStart = count - heaterVarNames.Count();
+            for (int i = 0; i < count; i++)
             {
                 ConvertData convertData = this.variableList[i] as ConvertData;
                 dataNode = pNode.FindNode("Input/" + convertData.varName);
@@ -776,8 +776,8 @@ namespace HeatExchanger
             }
 
             // Set the variable information which has unit
-            i1 = this.varWithUnitList.Count;
-            for (int i = 0; i < i1; i++)
+            count = this.varWithUnitList.Count;
+            for (int i = 0; i < count; i++)
             {
                 ConvertData convertData = this.varWithUnitList[i] as ConvertData;
                 dataNode = pNode.FindNode("Input/" + convertData.varName);
@@ -796,8 +796,8 @@ namespace HeatExchanger
             }
 
             // Set the ordinary variable information 
-            i1 = this.commonVarList1.Count;
-            for (int i = 0; i < i1; i++)
+            count = this.commonVarList1.Count;
+            for (int i = 0; i < count; i++)
             {
                 ConvertData convertData = this.commonVarList1[i] as ConvertData;
                 dataNode = pNode.FindNode("Input/" + convertData.varName);
@@ -815,8 +815,8 @@ namespace HeatExchanger
             }
 
             // Set the comment information
-            i1 = this.commentList.Count;
-            for (int i = 0; i < i1; i++)
+            count = this.commentList.Count;
+            for (int i = 0; i < count; i++)
             {
                 ConvertData convertData = this.commentList[i] as ConvertData;
 
