@@ -8,11 +8,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-/// <summary>
-/// Heater Converter class, this class is used to convert Aspen Heater into HeatX
-/// </summary>   
 namespace HeatExchanger
 {
+    /// <summary>
+    /// Heater Converter class, this class is used to convert Aspen Heater into HeatX
+    /// </summary>
     [ComVisible(false)]
     public class HeaterConverter : IAPBlockConverter2
     {
@@ -316,7 +316,6 @@ namespace HeatExchanger
             // PostConvert, or by each early return.
             this.gHourglassCursor = LoadCursor(IntPtr.Zero, CursorName.IDC_WAIT);
             this.gPrevCursor = SetCursor(this.gHourglassCursor);
-            // Change cursor to hour glass for the duration of this scope.
             if (pNode == null)
             {
                 MessageBox.Show(WpfMMDialogResources.ConvertTo_Node, title);
@@ -452,7 +451,7 @@ namespace HeatExchanger
                     }
                 }
 
-                // Login to get the variable information
+                // Read the variable information
                 this.variableList.Clear();
                 IHNode specOptNode = pNode.FindNode("Input/SPEC_OPT");
                 this.pspec = false;
@@ -469,7 +468,7 @@ namespace HeatExchanger
                     // case the heater's input pressure is copied, not its calculated pressure.
                     if (spec == "TP" || spec == "PDT" || spec == "PV" || spec == "PD" || spec == "PDEGSUP" || spec == "PDEGSUB" || spec == "PQ")
                     {
-                        //Psec==true: Heater block runs Pressure specifications where as Heatx always runs TP specs 
+                        //pspec==true: Heater block runs Pressure specifications where as Heatx always runs TP specs 
                         //If any of the following specs are selected then we need to remove HeaterConverter Pressure flash control parameters as Pressure was set as one of the imp specs.
                         this.pspec = true;
                     }
@@ -570,7 +569,7 @@ namespace HeatExchanger
 
                     this.variableList.Add(convertData);
                 }
-                // Now login to get the variable which has unit information
+                // Now read the variables which have unit information
                 this.varWithUnitList.Clear();
                 ConvertData unitData = new ConvertData();
                 if (this.side == "HOT")
@@ -643,7 +642,7 @@ namespace HeatExchanger
 
                 this.varWithUnitList.Add(unitData);
 
-                // Login to get the ordinary variable information
+                // Read the ordinary variable information
                 this.commonVarList1.Clear();
                 for (int i = 0; i < commonVarNames1.Count(); i++)
                 {

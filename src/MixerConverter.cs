@@ -189,11 +189,11 @@ namespace HeatExchanger
         {
             IHNode nodeBKOP = null;
 
-            // Load hour class cursor
+            // Load hourglass cursor
             gHourglassCursor = LoadCursor(IntPtr.Zero, CursorName.IDC_WAIT);
             // The previous cursor is kept so PostConvert can restore it. The early returns below
             // restore it themselves.
-            gPrevCursor = SetCursor(gHourglassCursor); // Display hour class cursor 
+            gPrevCursor = SetCursor(gHourglassCursor); // Display hourglass cursor
 
             if (pNode == null)
             {
