@@ -175,8 +175,8 @@ namespace HeatExchanger
 					}
 					else
 					{
-						string tstr = "Input/" + varNames[i];
-						IHNode varNode = pNode.FindNode(tstr);
+						string varPath = "Input/" + varNames[i];
+						IHNode varNode = pNode.FindNode(varPath);
 						if (varNode != null)
 							cData.Value = varNode.get_Value(force);
 					}
@@ -189,8 +189,8 @@ namespace HeatExchanger
 				{
 					ConvertData cData = new ConvertData();
 					cData.varName = varWithUnit[i];
-					string tstr = "Input/" + varWithUnit[i];
-					IHNode varNode = pNode.FindNode(tstr);
+					string varPath = "Input/" + varWithUnit[i];
+					IHNode varNode = pNode.FindNode(varPath);
 					if (varNode != null)
 					{
 						cData.Value = varNode.get_Value(force);
